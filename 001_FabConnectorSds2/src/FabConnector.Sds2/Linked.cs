@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using DesignData.SDS2;
-using FabConnector.Core;
 using Microsoft.Win32;
 
 namespace FabConnector.Sds2

@@ -10,7 +10,6 @@ using DesignData.SDS2.Database;
 using DesignData.SDS2.Exceptions;
 using DesignData.SDS2.Model;
 using DesignData.SDS2.WinForms;
-using FabConnector.Core;
 
 namespace FabConnector.Sds2
 {

@@ -152,4 +152,58 @@ namespace FabConnector
         [JsonProperty("status")] public string Status { get; set; } = "";
         public SubmissionFileInfo() { }
     }
+
+    // ───── Who is signed in, and where a release can go ─────
+
+    public sealed class UserInfo
+    {
+        [JsonProperty("id")] public string Id { get; set; } = "";
+        [JsonProperty("name")] public string Name { get; set; } = "";
+        [JsonProperty("email")] public string Email { get; set; } = "";
+        public UserInfo() { }
+
+        // How the person is named on screen, in the log and in the saved sign-in.
+        public override string ToString() => string.IsNullOrWhiteSpace(Name) ? Email : $"{Name} ({Email})";
+    }
+
+    // One model source the person may publish to, and the company they publish as.
+    public sealed class PublishTarget
+    {
+        [JsonProperty("model_source_id")] public string ModelSourceId { get; set; } = "";
+        [JsonProperty("model_source_name")] public string ModelSourceName { get; set; } = "";
+        [JsonProperty("project_name")] public string ProjectName { get; set; } = "";
+        [JsonProperty("company_id")] public string CompanyId { get; set; } = "";
+        [JsonProperty("company_name")] public string CompanyName { get; set; } = "";
+        [JsonProperty("role")] public string Role { get; set; } = "";
+        public PublishTarget() { }
+    }
+
+    public sealed class ReleaseInfo
+    {
+        [JsonProperty("id")] public string Id { get; set; } = "";
+        [JsonProperty("title")] public string Title { get; set; } = "";
+        [JsonProperty("status")] public string Status { get; set; } = "";
+        [JsonProperty("status_text")] public string StatusText { get; set; } = "";
+        [JsonProperty("project_id")] public string ProjectId { get; set; } = "";
+        public ReleaseInfo() { }
+    }
+
+    // A release sent to a company's inbox, and where it has got to there.
+    public sealed class SubmissionInfo
+    {
+        [JsonProperty("id")] public string Id { get; set; } = "";
+        [JsonProperty("title")] public string Title { get; set; } = "";
+        [JsonProperty("status")] public string Status { get; set; } = "";
+        [JsonProperty("status_text")] public string StatusText { get; set; } = "";
+        // The release it was committed as, once someone there has committed it.
+        [JsonProperty("release_status")] public string? ReleaseStatus { get; set; }
+        [JsonProperty("can_withdraw")] public bool CanWithdraw { get; set; }
+        [JsonProperty("project_id")] public string? ProjectId { get; set; }
+        [JsonProperty("release_id")] public string? ReleaseId { get; set; }
+        // Nothing more will happen to it, so it needs no further checks.
+        [JsonProperty("final")] public bool IsFinal { get; set; }
+        [JsonProperty("recipient_company_name")] public string? RecipientCompanyName { get; set; }
+        [JsonProperty("files_total")] public int FilesTotal { get; set; }
+        public SubmissionInfo() { }
+    }
 }

@@ -59,7 +59,7 @@ public static class ReleaseFiles
                     string sha;
                     if (bundle != null)
                     {
-                        (bytes, sha) = HashInto(src, bundle.CreateEntry(folder != null ? folder + "/" + name : name, LevelFor(name)));
+                        (bytes, sha) = HashInto(src, bundle, folder != null ? folder + "/" + name : name, LevelFor(name));
                     }
                     else
                     {
@@ -95,11 +95,12 @@ public static class ReleaseFiles
     }
 
     /// <summary>Writes a file into a bundle entry and hashes the same bytes in one pass.</summary>
-    static (long Bytes, string Sha256) HashInto(string path, ZipArchiveEntry entry)
+    static (long Bytes, string Sha256) HashInto(string path, ZipArchive bundle, string entryName, CompressionLevel level)
     {
         using var sha = SHA256.Create();
         using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20);
-        using var target = entry.Open();
+        // The entry only once the file is open: one that can't be read leaves nothing in the bundle.
+        using var target = bundle.CreateEntry(entryName, level).Open();
         var buffer = new byte[1 << 20];
         long total = 0;
         int read;

@@ -167,3 +167,48 @@ public sealed class UpdateOffer
     /// </summary>
     public bool Required { get; }
 }
+
+/// <summary>
+/// The update check: reads the version file the settings name and offers what is newer than this
+/// connector.
+/// </summary>
+public static class Updates
+{
+    static readonly System.Net.Http.HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
+
+    /// <summary>The bare number of a version, "v0.25" and " 0.25 " both "0.25".</summary>
+    public static string Normalize(string version) => (version ?? "").Trim().TrimStart('v', 'V').Trim();
+
+    /// <summary>
+    /// The update to offer, or null when this is the newest version or the version file can't be
+    /// read: a failed check is logged and never stops the connector.
+    /// </summary>
+    public static async System.Threading.Tasks.Task<UpdateOffer?> Check(ConnectorSettings settings)
+    {
+        try
+        {
+            var latest = JsonConvert.DeserializeObject<LatestVersion>(await Http.GetStringAsync(settings.ResolvedUpdateUrl));
+            if (latest == null || Compare(latest.Version, AppInfo.Version) <= 0) return null;
+            // Below the minimum, this version may no longer be used.
+            var required = Normalize(latest.Minimum).Length > 0 && Compare(AppInfo.Version, latest.Minimum) < 0;
+            var offer = new UpdateOffer(latest, required);
+            Logger.Info($"Update {offer.Version} offered" + (required ? " (required)." : "."));
+            return offer;
+        }
+        catch (Exception ex)
+        {
+            Logger.Warn("Update check failed: " + ex.Message);
+            return null;
+        }
+    }
+
+    /// <summary>Part by part, as numbers: 0.25 is newer than 0.3. A version that isn't a number is never newer.</summary>
+    static int Compare(string a, string b)
+    {
+        if (!Version.TryParse(Pad(Normalize(a)), out var x)) return -1;
+        if (!Version.TryParse(Pad(Normalize(b)), out var y)) return 1;
+        return x.CompareTo(y);
+    }
+
+    static string Pad(string v) => v.IndexOf('.') >= 0 ? v : v + ".0";
+}

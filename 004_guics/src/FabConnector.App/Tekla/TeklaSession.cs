@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using FabConnector.Core;
 using Tekla.Structures;
 using TM = Tekla.Structures.Model;
 using TU = Tekla.Structures.Model.UI;
