@@ -3,13 +3,18 @@ using System.IO;
 
 namespace FabConnector.Tests
 {
-    /// <summary>Scratch folders, and a user folder of the tests' own: what the connector keeps
-    /// under LocalApplicationData (Mono reads XDG_DATA_HOME for it) never touches the real one.</summary>
+    /// <summary>Scratch folders, and a user folder and registry of the tests' own: what the connector
+    /// keeps under LocalApplicationData (Mono reads XDG_DATA_HOME for it) and the SDS2 installs it
+    /// finds in HKLM (Mono's registry, at MONO_REGISTRY_PATH) never touch the real ones.</summary>
     internal static class TestFolders
     {
         public static readonly string Home = Fresh("home");
 
-        static TestFolders() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
+        static TestFolders()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Fresh("registry"));
+        }
 
         public static string Fresh(string name)
         {

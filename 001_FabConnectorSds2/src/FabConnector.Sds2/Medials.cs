@@ -1,5 +1,4 @@
 using DesignData.SDS2.Detail;
-using DesignData.SDS2.Linker;
 
 namespace FabConnector.Sds2
 {
