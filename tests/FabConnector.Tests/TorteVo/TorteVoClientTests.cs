@@ -52,8 +52,7 @@ namespace FabConnector.Tests.TorteVo
         {
             var anon = new TorteVoClient(_server.BaseUrl);
             var challenge = await anon.GuestStart("Gus Guest", "gus@example.com", "Gus Steel", "test box");
-            string mailed;
-            lock (_server.Output) mailed = _server.Output.ToString().Split('\n').Last(l => l.Contains("gus@example.com")).Split(' ').Last().Trim();
+            var mailed = _server.MailedCode("gus@example.com");
             await Assert.ThrowsAsync<ApiException>(() => anon.GuestVerify(challenge.ChallengeId, "000000", AppInfo.ConnectorId));
 
             var guest = await anon.GuestVerify(challenge.ChallengeId, mailed, AppInfo.ConnectorId);

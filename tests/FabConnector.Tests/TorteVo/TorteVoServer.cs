@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -35,6 +36,16 @@ namespace FabConnector.Tests.TorteVo
 
         /// <summary>What the server printed: where a guest's code would have been mailed.</summary>
         public readonly System.Text.StringBuilder Output = new System.Text.StringBuilder();
+
+        /// <summary>The code the server printed for a guest, where the mail would have gone.</summary>
+        public string MailedCode(string email)
+        {
+            for (var tries = 0; tries < 50; tries++, Thread.Sleep(100))
+                lock (Output)
+                    foreach (var line in Output.ToString().Split('\n'))
+                        if (line.Contains("[mail to " + email + "]")) return line.Trim().Split(' ').Last();
+            throw new TimeoutException("No code was mailed to " + email);
+        }
 
         /// <summary>What a person does in the browser: opens a link TorteVo gave.</summary>
         public static Task<string> Open(string url) => Browser.GetStringAsync(url);
