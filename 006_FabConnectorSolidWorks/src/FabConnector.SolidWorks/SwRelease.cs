@@ -217,7 +217,7 @@ internal static class SwRelease
         return prefix.Length > 0 && ShapeClass.TryGetValue(prefix, out var cls) ? cls : null;
     }
 
-    private static string? FinishOf(Dictionary<string, string> props)
+    internal static string? FinishOf(Dictionary<string, string> props)
     {
         string? finish = SwProperties.Get(props, SwProperties.Candidates["Coating"]);
         var ral = SwProperties.Get(props, SwProperties.Candidates["RalColour"]);

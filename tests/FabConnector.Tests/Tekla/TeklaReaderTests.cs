@@ -20,7 +20,7 @@ namespace FabConnector.Tests.Tekla
 
         static ReadResult Read(ReadRequest request)
         {
-            using (new RunningTekla(RunningTekla.Example))
+            using (RunningProgram.Tekla())
                 return TeklaReader.Read(request, new Progress());
         }
 
@@ -93,11 +93,11 @@ namespace FabConnector.Tests.Tekla
         public void AProbeSaysWhatIsOpenOrWhyNothingCanBeRead()
         {
             ProbeResult probe;
-            using (new RunningTekla(RunningTekla.Example)) probe = TeklaReader.Probe();
+            using (RunningProgram.Tekla()) probe = TeklaReader.Probe();
             Assert.True(probe.Ok, probe.Error);
             Assert.Equal(("Tekla Structures 2024.0", "Harbour", true, 1), (probe.Program, probe.ModelName, probe.CanReadSelection, probe.SelectedCount));
             Assert.Equal(new[] { (1, "Level 1"), (2, "Columns") }, probe.Phases.Select(p => (p.Number, p.Name)));
-            Assert.Equal(Path.Combine(RunningTekla.Example, "PlotFiles"), probe.DefaultPdfFolder);
+            Assert.Equal(Path.Combine(RunningProgram.TeklaModel, "PlotFiles"), probe.DefaultPdfFolder);
 
             Assert.Null(TeklaReader.RunningVersion());
             var none = TeklaReader.Probe();
@@ -107,10 +107,10 @@ namespace FabConnector.Tests.Tekla
             // Two versions open: the connector can't tell which holds the model.
             var other = Path.Combine(TestFolders.Fresh("tekla"), "2025.0", "bin");
             Directory.CreateDirectory(other);
-            File.Copy(Path.Combine(RunningTekla.Bin, "TeklaStructures"), Path.Combine(other, "TeklaStructures"));
+            File.Copy(Path.Combine(RunningProgram.TeklaBin, "TeklaStructures"), Path.Combine(other, "TeklaStructures"));
             System.Diagnostics.Process.Start("chmod", $"+x \"{other}/TeklaStructures\"").WaitForExit();
-            using (new RunningTekla(RunningTekla.Example))
-            using (new RunningTekla(RunningTekla.Example, Path.Combine(other, "TeklaStructures")))
+            using (RunningProgram.Tekla())
+            using (RunningProgram.Tekla(program: Path.Combine(other, "TeklaStructures")))
             {
                 var two = TeklaReader.Probe();
                 Assert.Equal("More than one version of Tekla Structures is open.", two.Error);
