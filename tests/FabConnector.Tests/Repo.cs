@@ -9,8 +9,7 @@ namespace FabConnector.Tests
     /// (tests/FabConnector.Tests/bin/&lt;configuration&gt;/net48).</summary>
     internal static class Repo
     {
-        // CodeBase, not Location: xunit runs a shadow copy of the assembly from elsewhere.
-        static readonly string Bin = Path.GetDirectoryName(new System.Uri(typeof(Repo).Assembly.CodeBase).LocalPath);
+        static readonly string Bin = Path.GetDirectoryName(typeof(Repo).Assembly.Location);
         public static readonly string Configuration = Path.GetFileName(Path.GetDirectoryName(Bin));
         public static readonly string Root = Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", "..", ".."));
 
