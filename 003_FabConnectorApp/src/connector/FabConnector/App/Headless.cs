@@ -310,7 +310,7 @@ namespace FabConnector.App
                 Token = token.AccessToken,
                 ExpiresAtUtc = DateTime.UtcNow.AddSeconds(token.ExpiresIn),
             };
-            session.UserLabel = (await new TorteVoClient(baseUrl, session.Token).Me()).User;
+            session.UserLabel = (await new TorteVoClient(baseUrl, session.Token).Me()).User.ToString();
             session.Save();
             return session;
         }
