@@ -7,6 +7,8 @@ namespace FabConnector.Tests.Sds2
 {
     // Finding SDS2 through the registry (Mono's, kept by the tests in a folder of their own) and
     // reading through it: every read here ends at the licence, which the stand-in never grants.
+    // The registry is the machine's, so these share a collection with the others that change it.
+    [Collection("Machine state")]
     public class Sds2LinkTests
     {
         const string Installs = @"SOFTWARE\Design Data\SDS2";

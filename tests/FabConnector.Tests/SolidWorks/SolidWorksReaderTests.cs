@@ -7,8 +7,9 @@ using Xunit;
 namespace FabConnector.Tests.SolidWorks
 {
     // Reads of the stand-in's example stair (stubs/SolidWorks/model) through SolidWorksReader, with the
-    // SLDWORKS stand-in started by the test. One collection: "not running" must see none.
-    [Collection("SolidWorks")]
+    // SLDWORKS stand-in started by the test. One collection with every test that starts a program:
+    // "not running" must see none.
+    [Collection("Machine state")]
     public class SolidWorksReaderTests
     {
         sealed class Progress : IReadProgress

@@ -7,8 +7,9 @@ using Xunit;
 namespace FabConnector.Tests.Tekla
 {
     // Reads of the stand-in's example model (stubs/Tekla/model/Harbour) through TeklaReader, as the
-    // reader process makes them. One collection: "no Tekla running" must see none.
-    [Collection("Tekla")]
+    // reader process makes them. One collection with every test that starts a program: "no Tekla
+    // running" must see none.
+    [Collection("Machine state")]
     public class TeklaReaderTests
     {
         sealed class Progress : IReadProgress

@@ -23,6 +23,10 @@ namespace FabConnector.App
     {
         private static string Exe { get { return Process.GetCurrentProcess().MainModule.FileName; } }
 
+        // Under Mono the process is the runtime, not FabConnector.exe: the reader is started as the
+        // runtime running this exe.
+        private static string ExeArgs { get { return Type.GetType("Mono.Runtime") == null ? "" : "\"" + typeof(ReaderHost).Assembly.Location + "\" "; } }
+
         // Everything the monitor reads gets written to disk anyway, so - where the model
         // hasn't been saved - these live in the temp folder, separate from the exports.
         private static string WorkFolder
@@ -63,7 +67,7 @@ namespace FabConnector.App
             var lastLines = new Queue<string>();
             Process p = null;
             try {
-                var args = verb + " " + system
+                var args = ExeArgs + verb + " " + system
                     + " --request \"" + requestPath + "\" --out \"" + outPath + "\"";
                 // WorkingDirectory = our folder: the Interop launcher resolves the version's
                 // interop assemblies relative to the current directory.

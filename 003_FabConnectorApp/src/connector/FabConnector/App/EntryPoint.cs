@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Threading;
 
@@ -21,6 +22,14 @@ namespace FabConnector.App
             if (Headless.Requested(args))
                 return Headless.Run(args);
 
+            return RunWindow();
+        }
+
+        // Its own method, NoInlining as each reader's call is (ReaderProcess): Mono compiles a method
+        // whole, so WPF's types named in Main would stop the reader and headless verbs where WPF is absent.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int RunWindow()
+        {
             AppSettings settings = AppSettings.Load();
             Logger.Init(settings.Export.LogDirectory, "connector");
 

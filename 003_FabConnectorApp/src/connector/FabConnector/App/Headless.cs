@@ -36,8 +36,10 @@ namespace FabConnector.App
         public static int Run(string[] args)
         {
             // A WinExe gets no console of its own; attach to the caller's so the
-            // output and errors below reach the script that started it.
-            AttachConsole(-1);
+            // output and errors below reach the script that started it. Under Mono there
+            // is no kernel32 to ask, and the console already is the caller's.
+            try { AttachConsole(-1); }
+            catch (Exception e) when (e is EntryPointNotFoundException || e is DllNotFoundException) { }
 
             bool publish = args.Contains("--publish-release");
             string system = Arg(args, "--system") ?? "";
