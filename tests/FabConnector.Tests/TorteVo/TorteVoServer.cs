@@ -30,7 +30,7 @@ namespace FabConnector.Tests.TorteVo
             for (var tries = 0; ; tries++)
             {
                 try { Browser.GetAsync(BaseUrl + "/connect").GetAwaiter().GetResult(); break; }
-                catch (HttpRequestException) when (tries < 100) { Thread.Sleep(200); }
+                catch (HttpRequestException) when (tries < 300) { Thread.Sleep(200); }
             }
         }
 
