@@ -90,8 +90,8 @@ namespace FabConnector.Tekla
                     };
                     result.Drawings.Add(drawing);
                     if (d.UpToDateStatus != TD.DrawingUpToDateStatus.DrawingIsUpToDate) outdated.Add(drawing.Sheet);
-                    var pdf = pdfs.TryGetValue(sheet, out var p) ? p : pdfs.TryGetValue(ReleaseFiles.Normalize(sheet), out p) ? p : null;
-                    if (pdf != null) result.KnownPdfs[drawing.Sheet] = pdf;
+                    var pdf = pdfs.Match(sheet);
+                    if (pdf != null) result.KnownPdfs[drawing.Sheet] = Path.Combine(pdfs.Folder, pdf);
                 }
                 foreach (var mark in pieceMarks)
                 {
@@ -101,20 +101,15 @@ namespace FabConnector.Tekla
             }
         }
 
-        /// <summary>The PDFs under the model's PlotFiles, keyed the way ReleaseFiles.PdfForSheet keys
-        /// them: by name, by the name without punctuation, and by its leading token.</summary>
-        private static Dictionary<string, string> PlotFiles(string modelPath)
+        /// <summary>The PDFs in the model's PlotFiles, matched to a sheet as the release matches them.</summary>
+        private static (string Folder, Func<string?, string?> Match) PlotFiles(string modelPath)
         {
-            var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             var folder = modelPath.Length == 0 ? "" : Path.Combine(modelPath, "PlotFiles");
-            if (!Directory.Exists(folder)) return map;
-            foreach (var pdf in Directory.GetFiles(folder, "*.pdf").OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
-            {
-                var stem = Path.GetFileNameWithoutExtension(pdf);
-                foreach (var key in new[] { stem, ReleaseFiles.Normalize(stem), ReleaseFiles.FirstToken(stem) })
-                    if (key.Length > 0 && !map.ContainsKey(key)) map[key] = pdf;
-            }
-            return map;
+            var pdfs = Directory.Exists(folder)
+                ? Directory.GetFiles(folder, "*.pdf").OrderBy(f => f, StringComparer.OrdinalIgnoreCase)
+                    .Select(f => new LocalFile { Path = f, Name = Path.GetFileName(f), Kind = "drawing_pdf" })
+                : Enumerable.Empty<LocalFile>();
+            return (folder, ReleaseFiles.PdfForSheet(pdfs, true));
         }
     }
 }
