@@ -61,6 +61,8 @@ namespace FabConnector.SolidWorks
                     result.DefaultPdfFolder = Path.GetDirectoryName(result.ModelPath);
                     result.CanReadSelection = doc.GetType() == (int)global::SolidWorks.Interop.swconst.swDocumentTypes_e.swDocASSEMBLY;
                     result.SelectedCount = doc.SelectionManager?.GetSelectedObjectCount2(-1) ?? 0;
+                    result.PropertyNames = SwProperties.Discover(doc);
+                    result.PropertyPicks = SwProperties.AutomaticPicks(result.PropertyNames);
                     return result;
                 }
             }
@@ -104,7 +106,7 @@ namespace FabConnector.SolidWorks
                     var revision = sw.RevisionNumber();
                     var config = SwProperties.ActiveConfigName(doc) ?? "";
                     progress.Log($"Reading {name} ({config}) from {Label(revision)}.");
-                    var model = SwModel.Read(doc, scope == "selection", new PropertyMap(), progress);
+                    var model = SwModel.Read(doc, scope == "selection", PropertyMap.Load(), progress);
                     if (scope == "selection" && model.Members.Count == 0)
                         return new ReadResult { Error = "Nothing selected in SolidWorks is a piece. Select the components to send, then read again." };
 

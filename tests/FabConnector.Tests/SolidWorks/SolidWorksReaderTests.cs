@@ -12,6 +12,9 @@ namespace FabConnector.Tests.SolidWorks
     [Collection("Machine state")]
     public class SolidWorksReaderTests
     {
+        // The saved property mapping lives in the user folder.
+        static readonly string Home = TestFolders.Home;
+
         sealed class Progress : IReadProgress
         {
             public void Log(string message) { }
@@ -57,6 +60,22 @@ namespace FabConnector.Tests.SolidWorks
             Assert.Contains(f.Warnings, w => w.StartsWith("1 component(s) are lightweight"));
             Assert.Contains(f.Warnings, w => w.StartsWith("1 hardware item(s) sit outside any assembly"));
             Assert.EndsWith("; 1 layout part(s) with no solid body left out; 1 component(s) excluded from the BOM.", f.Summary);
+        }
+
+        [Fact]
+        public void TheProbeOffersThePropertiesAndASavedMappingIsReadFirst()
+        {
+            ProbeResult probe;
+            using (new RunningProgram(RunningProgram.SolidWorks, RunningProgram.StairAssembly)) probe = SolidWorksReader.Probe();
+            // A part's own property, and one only a cut list holds.
+            Assert.Contains("RAL Colour", probe.PropertyNames);
+            Assert.Contains("LENGTH", probe.PropertyNames);
+            Assert.Equal(("Coating", "Profile", "measured from the model, else MASS"),
+                (probe.PropertyPicks["Coating"], probe.PropertyPicks["Profile"], probe.PropertyPicks["Weight"]));
+
+            PropertyMap.Save(new Dictionary<string, string> { ["Profile"] = "Description" });
+            try { Assert.Equal("Tread plate", Read().Release.Members.Single(m => m.PieceMark == "T1").Profile); }
+            finally { PropertyMap.Save(new Dictionary<string, string>()); }
         }
 
         [Fact]

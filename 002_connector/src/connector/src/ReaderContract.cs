@@ -72,6 +72,10 @@ public sealed class ProbeResult
     public int SelectedCount { get; set; }
     public string? DefaultPdfFolder { get; set; }
     public string? DefaultNcFolder { get; set; }
+    /// <summary>SolidWorks: the property names in the open document, and per field what a read
+    /// takes with no mapping; the mapping dialog offers them.</summary>
+    public List<string> PropertyNames { get; set; } = new();
+    public Dictionary<string, string> PropertyPicks { get; set; } = new();
 }
 
 public sealed class PhaseInfo

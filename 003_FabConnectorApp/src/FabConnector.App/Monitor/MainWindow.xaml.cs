@@ -33,6 +33,7 @@ namespace FabConnector.App
         private bool _probing;
         private ReadResult _read;
         private CancellationTokenSource _reading;
+        private bool _sending;
         private readonly Dictionary<string, string> _folders = new Dictionary<string, string>();
         private UpdateOffer _offer;
 
@@ -232,6 +233,7 @@ namespace FabConnector.App
                     _probe = null;
                     ProbeText.Text = "Start SDS2, Tekla Structures or SolidWorks with your model open.";
                     ReadButton.IsEnabled = false;
+                    MappingButton.Visibility = Visibility.Collapsed;
                 }
             }
             catch (Exception ex) { Logger.Warn("Poll failed: " + ex.Message); }
@@ -275,6 +277,7 @@ namespace FabConnector.App
         private void ShowProbe()
         {
             var p = _probe;
+            MappingButton.Visibility = p.Ok && p.System == "solidworks" ? Visibility.Visible : Visibility.Collapsed;
             if (!p.Ok)
             {
                 ProbeText.Text = (p.Program != null ? p.Program + ": " : "") + p.Error + (string.IsNullOrWhiteSpace(p.ErrorDetail) ? "" : "\n" + p.ErrorDetail);
@@ -299,8 +302,11 @@ namespace FabConnector.App
             if (!_folders.ContainsKey("pdf") && p.DefaultPdfFolder != null) _folders["pdf"] = p.DefaultPdfFolder;
             if (!_folders.ContainsKey("nc") && p.DefaultNcFolder != null) _folders["nc"] = p.DefaultNcFolder;
             ShowFiles();
-            ReadButton.IsEnabled = _reading == null;
+            ReadButton.IsEnabled = _reading == null && !_sending;
         }
+
+        /// <summary>Which SolidWorks property fills each field; the next read takes it.</summary>
+        private void Mapping_Click(object sender, RoutedEventArgs e) => new PropertyMapWindow(_probe) { Owner = this }.ShowDialog();
 
         private void Scope_Checked(object sender, RoutedEventArgs e)
         {
@@ -346,6 +352,7 @@ namespace FabConnector.App
             ReadText.Text = "";
             ReadProgress.Value = 0;
             _read = null;
+            ShowFiles();
             try
             {
                 _read = await ReaderHost.ReadAsync(request, m => Dispatcher.BeginInvoke(new Action(() => OnReaderMessage(m))), _reading.Token);
@@ -464,6 +471,7 @@ namespace FabConnector.App
             if (_read?.Release == null)
             {
                 ProblemsText.Text = "";
+                ShowRows(new ReleaseContract.Release(), found);
                 return;
             }
             var local = found.Select(f => new LocalFile { Path = f.Path, Name = f.Name, Kind = f.Kind, Folder = f.Folder }).ToList();
@@ -472,7 +480,54 @@ namespace FabConnector.App
             var withPdf = preview.Drawings.Count(d => d.File != null);
             FilesText.Text += $"; {withPdf} of {preview.Drawings.Count} drawings have their PDF.";
             ProblemsText.Text = problems.Count == 0 ? "" : "TorteVo would refuse this release:\n  " + string.Join("\n  ", problems);
+            ShowRows(preview, found);
             UpdateSend();
+        }
+
+        /// <summary>The read in rows: each copy of a member, the parts and bolts of each member, the
+        /// drawings, and the files found. A drawing has its PDF when the release would carry one.</summary>
+        private void ShowRows(ReleaseContract.Release release, List<FoundFile> found)
+        {
+            var withPdf = new HashSet<string>(release.Drawings.Where(d => d.File != null).Select(d => d.Sheet), StringComparer.OrdinalIgnoreCase);
+            var ncMarks = new HashSet<string>(found.Where(f => f.Kind == "nc").Select(f => Path.GetFileNameWithoutExtension(f.Path)), StringComparer.OrdinalIgnoreCase);
+            MemberGrid.ItemsSource = release.Members.SelectMany(m => m.Occurrences.Select(o => new MemberRow
+            {
+                Number = o.MemberNumber, Piecemark = m.PieceMark, MemberType = m.MemberType ?? "", Shape = m.Profile ?? "",
+                Grade = m.Grade ?? "", Finish = m.Finish ?? "", Quantity = 1, MaterialCount = m.Parts.Count,
+                TotalWeight = m.UnitWeight, Length = m.Length, Sequence = o.Sequence ?? "",
+                HasDrawing = m.DrawingSheets.Any(withPdf.Contains),
+                HasNcFile = ncMarks.Contains(m.PieceMark) || m.Parts.Any(p => ncMarks.Contains(p.PartMark)),
+                IsHeld = o.Held, IsExisting = m.IsExisting, HasMixedFinish = m.MixedFinish,
+                Approval = m.Approval ?? "", Revision = m.Revision ?? "", Guid = o.Guid,
+            })).ToList();
+            MaterialGrid.ItemsSource = release.Members.SelectMany(m => m.Parts.Select(p => new MaterialRow
+            {
+                MemberNumber = m.Occurrences.FirstOrDefault()?.MemberNumber, Piecemark = p.PartMark, Description = p.Description ?? "",
+                MaterialClass = p.MaterialClass ?? "", Grade = p.Grade ?? "", Finish = p.Finish ?? "", Quantity = p.QuantityPerMember,
+                IsMain = p.IsMain, OrderLength = p.OrderLength, PartLength = p.PartLength, Width = p.Width, Thickness = p.Thickness,
+                Weight = p.UnitWeight,
+            })).ToList();
+            BoltGrid.ItemsSource = release.Members.SelectMany(m => m.Fasteners.Select(b => new BoltRow
+            {
+                MemberNumber = m.Occurrences.FirstOrDefault()?.MemberNumber, Piecemark = m.PieceMark, Quantity = b.QuantityPerMember,
+                Diameter = b.Diameter, Length = b.Length, GripLength = b.Grip, BoltType = b.Standard ?? "", BoltFinish = b.Finish ?? "",
+                NutType = b.Nuts?.Type ?? "", WasherType = b.Washers?.Type ?? "", IsFieldBolt = b.Field, IsTensionControl = b.TensionControl,
+                NutCount = b.Nuts?.PerBolt ?? 0, WasherCount = b.Washers?.PerBolt ?? 0,
+            })).ToList();
+            DrawingGrid.ItemsSource = release.Drawings.Select(d => new DrawingRow
+            {
+                HasPdf = d.File != null, DrawingTable = d.Table ?? "", Sheet = d.Sheet, SheetRevision = d.Revision ?? "",
+                Description = d.Title ?? "", ApprovalStatus = d.ApprovalStatus ?? "", Marks = string.Join(", ", d.Marks),
+            }).ToList();
+            FileGrid.ItemsSource = found.Select(f =>
+            {
+                var info = new FileInfo(f.Path);
+                return new FileRow
+                {
+                    FileName = info.Name, FileType = f.Kind, Extension = info.Extension, Folder = info.DirectoryName ?? "",
+                    SizeBytes = info.Length, LastModified = info.LastWriteTime,
+                };
+            }).ToList();
         }
 
         // ───── Sending ─────
@@ -516,13 +571,15 @@ namespace FabConnector.App
         }
 
         private void UpdateSend() =>
-            SendButton.IsEnabled = _session != null && _read?.Release != null && _reading == null
+            SendButton.IsEnabled = _session != null && _read?.Release != null && _reading == null && !_sending
                                    && RecipientBox.SelectedItem is RecipientInfo to && !to.IsEnterCode && ProblemsText.Text.Length == 0;
 
         private async void Send_Click(object sender, RoutedEventArgs e)
         {
             if (!(RecipientBox.SelectedItem is RecipientInfo to) || _read?.Release == null) return;
-            SendButton.IsEnabled = false;
+            // A read now would drop the read being sent.
+            _sending = true;
+            SendButton.IsEnabled = ReadButton.IsEnabled = false;
             var job = _read.Release.Source.JobName;
             try
             {
@@ -588,7 +645,12 @@ namespace FabConnector.App
                 SendText.Text = "Not sent.";
                 ShowError("Sending", ex);
             }
-            finally { UpdateSend(); }
+            finally
+            {
+                _sending = false;
+                ReadButton.IsEnabled = _probe?.Ok == true && _reading == null;
+                UpdateSend();
+            }
         }
 
         // ───── What was sent ─────
