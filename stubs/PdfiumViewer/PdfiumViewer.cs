@@ -14,7 +14,7 @@ using System.Text.RegularExpressions;
 namespace PdfiumViewer
 {
     [Flags]
-    public enum PdfRenderFlags { None = 0, ForPrinting = 0x800 }
+    public enum PdfRenderFlags { ForPrinting = 0x800 }
 
     public sealed class PdfDocument : IDisposable
     {

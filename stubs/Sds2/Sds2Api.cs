@@ -37,7 +37,7 @@ namespace DesignData.SDS2
     /// <summary>Checks an install's bin folder and links the API to it.</summary>
     public static class Linker
     {
-        public const string ApiFile = "DesignData.SDS2.dll";
+        const string ApiFile = "DesignData.SDS2.dll";
 
         internal static string BinDirectory { get; private set; } = "";
 
@@ -69,10 +69,7 @@ namespace DesignData.SDS2.Exceptions
         public NotLicensedException(string message) : base(message) { }
     }
 
-    public class IFCException : Exception
-    {
-        public IFCException(string message) : base(message) { }
-    }
+    public class IFCException : Exception { }
 }
 
 namespace DesignData.SDS2.Database
@@ -201,8 +198,7 @@ namespace DesignData.SDS2.Database
 
     public sealed class IFCOptions
     {
-        public IFCOptions(ModelViewDefinition view) => View = view;
-        public ModelViewDefinition View { get; }
+        public IFCOptions(ModelViewDefinition view) { }
         public bool ExportHoles { get; set; }
         public bool ExportBolts { get; set; }
         public bool ExportWelds { get; set; }
@@ -235,7 +231,7 @@ namespace DesignData.SDS2.Setup
 
     public sealed class Sequence
     {
-        public string Name { get; set; } = "";
+        public string Name { get; internal set; } = "";
     }
 }
 
@@ -246,18 +242,18 @@ namespace DesignData.SDS2.Model
     /// <summary>A named setup item: a member type, a category, a grade, a sequence, a finish kind.</summary>
     public sealed class Named
     {
-        public string Name { get; set; } = "";
+        public string Name { get; internal set; } = "";
         public override string ToString() => Name;
         internal static Named Of(JToken value) => value == null || value.Type == JTokenType.Null ? null : new Named { Name = (string)value };
     }
 
-    public sealed class Shape { public string SectionSize { get; set; } = ""; }
+    public sealed class Shape { public string SectionSize { get; internal set; } = ""; }
 
-    public sealed class SurfaceFinish { public string DisplayName { get; set; } = ""; }
+    public sealed class SurfaceFinish { public string DisplayName { get; internal set; } = ""; }
 
-    public sealed class Revision { public string ShortDescription { get; set; } = ""; }
+    public sealed class Revision { public string ShortDescription { get; internal set; } = ""; }
 
-    public sealed class BoltType { public string Description { get; set; } = ""; }
+    public sealed class BoltType { public string Description { get; internal set; } = ""; }
 
     internal static class Read
     {

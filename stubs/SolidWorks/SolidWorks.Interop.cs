@@ -31,25 +31,19 @@ using SolidWorks.Interop.swconst;
 
 namespace SolidWorks.Interop.swconst
 {
-    public enum swDocumentTypes_e { swDocNONE = 0, swDocPART = 1, swDocASSEMBLY = 2, swDocDRAWING = 3 }
+    public enum swDocumentTypes_e { swDocPART = 1, swDocASSEMBLY = 2 }
 
     public enum swComponentSuppressionState_e { swComponentSuppressed = 0, swComponentLightweight = 1, swComponentFullyResolved = 2 }
 
-    public enum swBodyType_e { swSolidBody = 0, swSheetBody = 1, swAllBodies = -1 }
+    public enum swBodyType_e { swSolidBody = 0 }
 
     public enum swToolBoxPartType_e { swNotAToolboxPart = 0, swToolboxStandardPart = 1 }
 }
 
 namespace SolidWorks.Interop.sldworks
 {
-    public interface ISldWorks
-    {
-        object ActiveDoc { get; }
-        string RevisionNumber();
-    }
-
     /// <summary>The running SolidWorks.</summary>
-    public class SldWorks : ISldWorks
+    public class SldWorks
     {
         readonly string _document;
 
@@ -152,7 +146,7 @@ namespace SolidWorks.Interop.sldworks
             (toplevelOnly ? Components() : Components().SelectMany(c => new[] { c }.Concat(c.All()))).Cast<object>().ToArray();
 
         public object GetBodies2(int bodyType, bool visibleOnly) =>
-            Enumerable.Range(0, (int?)Data["bodies"] ?? 0).Select(i => (object)new Body2()).ToArray();
+            Enumerable.Range(0, (int?)Data["bodies"] ?? 0).Select(i => new object()).ToArray();
 
         public string GetMaterialPropertyName2(string configName, out string database)
         {
@@ -170,8 +164,6 @@ namespace SolidWorks.Interop.sldworks
             ? Components().Where(c => c.State == "resolved").Sum(c => c.Document()?.Mass() ?? 0)
             : (double?)Data["mass"] ?? 0;
     }
-
-    public sealed class Body2 { }
 
     public sealed class ModelDocExtension
     {
@@ -239,7 +231,6 @@ namespace SolidWorks.Interop.sldworks
         int GetSuppression();
         /// <summary>The component's document, or null while it is lightweight or suppressed.</summary>
         object GetModelDoc2();
-        object GetChildren();
     }
 
     public sealed class Component2 : IComponent2
@@ -268,7 +259,6 @@ namespace SolidWorks.Interop.sldworks
         });
 
         public object GetModelDoc2() => Document();
-        public object GetChildren() => (Document()?.Components() ?? new List<Component2>()).Cast<object>().ToArray();
     }
 
     /// <summary>A feature of a part; here the cut-list folders of a weldment.</summary>

@@ -43,10 +43,9 @@ namespace Tekla.Structures
 {
     public sealed class Identifier
     {
-        public Identifier() { }
         public Identifier(int id) => ID = id;
-        public int ID { get; set; }
-        public Guid GUID { get; set; }
+        public int ID { get; }
+        public Guid GUID { get; internal set; }
     }
 
     /// <summary>The model open in the Tekla Structures started from the folder this API was loaded from.</summary>
@@ -94,14 +93,14 @@ namespace Tekla.Structures.Model
 {
     public sealed class ModelInfo
     {
-        public string ModelName { get; set; } = "";
-        public string ModelPath { get; set; } = "";
+        public string ModelName { get; internal set; } = "";
+        public string ModelPath { get; internal set; } = "";
     }
 
     public sealed class Phase
     {
-        public int PhaseNumber { get; set; }
-        public string PhaseName { get; set; } = "";
+        public int PhaseNumber { get; internal set; }
+        public string PhaseName { get; internal set; } = "";
     }
 
     public sealed class PhaseCollection : IEnumerable
@@ -170,13 +169,13 @@ namespace Tekla.Structures.Model
 
     public abstract class ModelObject
     {
-        public enum ModelObjectEnum { UNKNOWN, ASSEMBLY, BEAM, CONTOURPLATE, BOLT_ARRAY, BOLT_CIRCLE, BOLT_XYLIST, WELD, POLYGON_WELD }
+        public enum ModelObjectEnum { ASSEMBLY, BEAM, CONTOURPLATE, BOLT_ARRAY, BOLT_CIRCLE, BOLT_XYLIST, WELD, POLYGON_WELD }
 
         internal OpenModel Model;
         internal JObject Data;
         internal abstract ModelObjectEnum Kind { get; }
 
-        public Identifier Identifier { get; set; } = new Identifier();
+        public Identifier Identifier { get; internal set; }
 
         /// <summary>An object as the enumerators give it: its GUID is only known once it is selected.</summary>
         internal static ModelObject Of(OpenModel model, int id)
@@ -232,7 +231,7 @@ namespace Tekla.Structures.Model
             return true;
         }
 
-        public bool GetReportProperty(string name, ref int value)
+        internal bool GetReportProperty(string name, ref int value)
         {
             if (!(Report(name) is JToken t) || t.Type != JTokenType.Integer) return false;
             value = (int)t;
@@ -253,7 +252,7 @@ namespace Tekla.Structures.Model
     public sealed class Assembly : ModelObject
     {
         internal override ModelObjectEnum Kind => ModelObjectEnum.ASSEMBLY;
-        public string Name { get; set; } = "";
+        public string Name { get; internal set; } = "";
 
         internal override void Fill() => Name = Get("name", "");
 
@@ -280,15 +279,15 @@ namespace Tekla.Structures.Model
             new ArrayList((Data[name] ?? new JArray()).Select(id => Of(Model, (int)id)).Where(o => o != null).ToList());
     }
 
-    public sealed class Profile { public string ProfileString { get; set; } = ""; }
+    public sealed class Profile { public string ProfileString { get; internal set; } = ""; }
 
-    public sealed class Material { public string MaterialString { get; set; } = ""; }
+    public sealed class Material { public string MaterialString { get; internal set; } = ""; }
 
     public abstract class Part : ModelObject
     {
-        public Profile Profile { get; set; } = new Profile();
-        public Material Material { get; set; } = new Material();
-        public string Finish { get; set; } = "";
+        public Profile Profile { get; internal set; } = new Profile();
+        public Material Material { get; internal set; } = new Material();
+        public string Finish { get; internal set; } = "";
 
         internal override void Fill()
         {
@@ -308,17 +307,17 @@ namespace Tekla.Structures.Model
     {
         public enum BoltTypeEnum { BOLT_TYPE_SITE, BOLT_TYPE_WORKSHOP }
 
-        public Part PartToBeBolted { get; set; }
-        public bool Bolt { get; set; }
-        public string BoltStandard { get; set; } = "";
-        public double BoltSize { get; set; }
-        public double Length { get; set; }
-        public BoltTypeEnum BoltType { get; set; }
-        public bool Nut1 { get; set; }
-        public bool Nut2 { get; set; }
-        public bool Washer1 { get; set; }
-        public bool Washer2 { get; set; }
-        public bool Washer3 { get; set; }
+        public Part PartToBeBolted { get; internal set; }
+        public bool Bolt { get; internal set; }
+        public string BoltStandard { get; internal set; } = "";
+        public double BoltSize { get; internal set; }
+        public double Length { get; internal set; }
+        public BoltTypeEnum BoltType { get; internal set; }
+        public bool Nut1 { get; internal set; }
+        public bool Nut2 { get; internal set; }
+        public bool Washer1 { get; internal set; }
+        public bool Washer2 { get; internal set; }
+        public bool Washer3 { get; internal set; }
 
         internal override void Fill()
         {
@@ -352,7 +351,7 @@ namespace Tekla.Structures.Model
     public sealed class BoltCircle : BoltGroup
     {
         internal override ModelObjectEnum Kind => ModelObjectEnum.BOLT_CIRCLE;
-        public double NumberOfBolts { get; set; }
+        public double NumberOfBolts { get; internal set; }
         internal override void Fill() { NumberOfBolts = Get("number", 0.0); base.Fill(); }
         internal override int Count => (int)NumberOfBolts;
     }
@@ -369,25 +368,25 @@ namespace Tekla.Structures.Model
         public enum WeldTypeEnum
         {
             WELD_TYPE_NONE, WELD_TYPE_FILLET, WELD_TYPE_BEVEL_GROOVE_SINGLE_BEVEL_BUTT, WELD_TYPE_BEVEL_GROOVE_SINGLE_V_BUTT,
-            WELD_TYPE_SQUARE_GROOVE_SQUARE_BUTT, WELD_TYPE_PLUG,
+            WELD_TYPE_SQUARE_GROOVE_SQUARE_BUTT,
         }
 
-        public enum WeldIntermittentTypeEnum { CONTINUOUS, CHAIN_INTERMITTENT, STAGGERED_INTERMITTENT }
+        public enum WeldIntermittentTypeEnum { CONTINUOUS }
 
-        public ModelObject MainObject { get; set; }
-        public ModelObject SecondaryObject { get; set; }
-        public WeldIntermittentTypeEnum IntermittentType { get; set; }
-        public WeldTypeEnum TypeAbove { get; set; }
-        public WeldTypeEnum TypeBelow { get; set; }
-        public double SizeAbove { get; set; }
-        public double SizeBelow { get; set; }
-        public double LengthAbove { get; set; }
-        public double LengthBelow { get; set; }
-        public double PitchAbove { get; set; }
-        public double PitchBelow { get; set; }
-        public bool ShopWeld { get; set; }
-        public bool AroundWeld { get; set; }
-        public string ReferenceText { get; set; } = "";
+        public ModelObject MainObject { get; internal set; }
+        public ModelObject SecondaryObject { get; internal set; }
+        public WeldIntermittentTypeEnum IntermittentType { get; internal set; }
+        public WeldTypeEnum TypeAbove { get; internal set; }
+        public WeldTypeEnum TypeBelow { get; internal set; }
+        public double SizeAbove { get; internal set; }
+        public double SizeBelow { get; internal set; }
+        public double LengthAbove { get; internal set; }
+        public double LengthBelow { get; internal set; }
+        public double PitchAbove { get; internal set; }
+        public double PitchBelow { get; internal set; }
+        public bool ShopWeld { get; internal set; }
+        public bool AroundWeld { get; internal set; }
+        public string ReferenceText { get; internal set; } = "";
 
         internal override void Fill()
         {
@@ -500,15 +499,15 @@ namespace Tekla.Structures.Drawing
 
     public abstract class Drawing
     {
-        public string Name { get; set; } = "";
-        public string Mark { get; set; } = "";
-        public string Title1 { get; set; } = "";
-        public DrawingUpToDateStatus UpToDateStatus { get; set; }
+        public string Name { get; internal set; } = "";
+        public string Mark { get; internal set; } = "";
+        public string Title1 { get; internal set; } = "";
+        public DrawingUpToDateStatus UpToDateStatus { get; internal set; }
     }
 
-    public sealed class AssemblyDrawing : Drawing { public Identifier AssemblyIdentifier { get; set; } = new Identifier(); }
+    public sealed class AssemblyDrawing : Drawing { public Identifier AssemblyIdentifier { get; internal set; } }
 
-    public sealed class SinglePartDrawing : Drawing { public Identifier PartIdentifier { get; set; } = new Identifier(); }
+    public sealed class SinglePartDrawing : Drawing { public Identifier PartIdentifier { get; internal set; } }
 
     public sealed class GADrawing : Drawing { }
 
@@ -527,8 +526,6 @@ namespace Tekla.Structures.Drawing
     /// <summary>The drawings of the open model.</summary>
     public sealed class DrawingHandler
     {
-        public bool GetConnectionStatus() => OpenModel.Find() != null;
-
         public DrawingEnumerator GetDrawings()
         {
             var open = OpenModel.Find() ?? throw new InvalidOperationException("Tekla Structures has no model open.");

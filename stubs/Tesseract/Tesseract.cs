@@ -15,10 +15,10 @@ using System.Text;
 namespace Tesseract
 {
     /// <summary>Where the native libraries are looked for (the real package spells it so). The
-    /// stand-in runs the tesseract program on PATH, so it is only kept.</summary>
+    /// stand-in runs the tesseract program on PATH, so the path set goes unused.</summary>
     public static class TesseractEnviornment
     {
-        public static string CustomSearchPath { get; set; }
+        public static string CustomSearchPath { set { } }
     }
 
     public enum EngineMode { Default = 3 }

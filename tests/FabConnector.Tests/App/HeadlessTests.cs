@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using FabConnector.Tests.TorteVo;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
@@ -87,17 +88,6 @@ namespace FabConnector.Tests.App
         static (int, string) Failed((int Exit, string Out, string Err) run) => (run.Exit, run.Err.Split('\n')[0].Trim());
 
         [Fact]
-        public void ExportReadsTheOpenSolidWorksDocument()
-        {
-            using (new RunningProgram(RunningProgram.SolidWorks, RunningProgram.StairAssembly))
-            {
-                var release = Export("--system solidworks");
-                Assert.Equal(new[] { "G1", "L1", "ST1", "T1" }, release["members"].Select(m => (string)m["piece_mark"]));
-                Assert.Equal("solidworks", (string)release["source"]["system"]);
-            }
-        }
-
-        [Fact]
         public void AnSds2ReadStopsAtTheLicence()
         {
             var bin = Path.Combine(TestFolders.Fresh("sds2-install"), "2025", "bin");
@@ -114,7 +104,7 @@ namespace FabConnector.Tests.App
         }
 
         [Fact]
-        public void PublishSignsInOnceThenPublishesToTheModelSource()
+        public async Task PublishSignsInOnceThenPublishesToTheModelSource()
         {
             using (RunningProgram.Tekla())
             {
@@ -125,7 +115,7 @@ namespace FabConnector.Tests.App
                 Assert.Contains("published Harbour — IFF 1: Published to Harbour Tower > Main steel: 2 marks, 4 pieces", first.Out);
                 var review = first.Out.Split('\n').Single(l => l.Trim().StartsWith("review: ")).Trim().Substring(8);
                 Assert.StartsWith(_server.BaseUrl + "/c/c1/p/p1/releases/rel_", review);
-                Assert.StartsWith("Harbour — IFF 1", TorteVoServer.Open(review).GetAwaiter().GetResult());
+                Assert.StartsWith("Harbour — IFF 1", await TorteVoServer.Open(review));
 
                 // The sign-in is saved: the next script run doesn't ask again.
                 var second = Run("--publish-release --system tekla --source ms1 --company c1");

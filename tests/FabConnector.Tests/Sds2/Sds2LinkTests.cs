@@ -43,20 +43,10 @@ namespace FabConnector.Tests.Sds2
             Assert.True(linked.Ok);
             Assert.Equal(("2025", "2025", "Sds2.BinDirectory in appsettings.json"), (linked.Linked.Release, linked.Linked.VersionKey, linked.LinkedBy));
             Assert.True(Sds2Link.Link(Install("2026", register: false)).Ok);
-            Assert.Empty(Sds2Link.RunningReleases());
 
-            // Linked, a probe and a read both stop at the licence.
+            // Linked, a probe stops at the licence (a read does too: HeadlessTests).
             var probe = Sds2Reader.Probe(new ReadRequest { Sds2BinDirectory = bin });
             Assert.Equal(("No SDS2 API licence is available.", "SDS2 2025 (2025)"), (probe.Error, probe.Program));
-            var read = Sds2Reader.Read(new ReadRequest { System = "sds2", Sds2BinDirectory = bin }, new NoProgress());
-            Assert.False(read.Ok);
-            Assert.Equal("No SDS2 API licence is available on this seat.", read.Error);
-        }
-
-        sealed class NoProgress : IReadProgress
-        {
-            public void Log(string message) { }
-            public void Stage(string stage, int done, int total) { }
         }
     }
 }

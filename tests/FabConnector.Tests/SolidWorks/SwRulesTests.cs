@@ -46,11 +46,9 @@ namespace FabConnector.Tests.SolidWorks
         }
 
         [Fact]
-        public void PropertiesAreFoundByTheirCandidateNamesMappingFirst()
+        public void PropertiesAreFoundByTheirCandidateNamesInOrder()
         {
-            var map = new PropertyMap(new Dictionary<string, string> { ["Weight"] = "Gewicht" });
-            Assert.Equal(new[] { "Gewicht", "MASS", "Mass", "PART WEIGHT", "Weight" }, SwProperties.Names(map, "weight"));
-            Assert.Equal(new[] { "AS ID MARK", "Assembly Mark", "AssemblyMark" }, SwProperties.Names(map, "AssemblyMark"));
+            Assert.Equal(new[] { "AS ID MARK", "Assembly Mark", "AssemblyMark" }, SwProperties.Names(new PropertyMap(), "AssemblyMark"));
 
             var props = new Dictionary<string, string> { ["SP ID MARK"] = " B7 ", ["Part Number"] = "  " };
             Assert.Equal("B7", SwProperties.Get(props, SwProperties.Candidates["PartNumber"]));

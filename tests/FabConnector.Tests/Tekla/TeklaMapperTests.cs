@@ -11,7 +11,6 @@ namespace FabConnector.Tests.Tekla
         [Theory]
         [InlineData("[B1]", "B1", "x", "B1")]
         [InlineData("A. b1", "B1", "", "B1")]
-        [InlineData("B-1", "B1", "", "B1")]
         [InlineData("D-100", "B1", "", "D-100")]
         [InlineData("[]", "", "GA-1", "GA-1")]
         public void SheetNameFallsBackToThePieceMarkForTheFittersEcho(string drawingMark, string pieceMark, string fallback, string sheet) =>

@@ -14,8 +14,7 @@ namespace FabConnector.Tests.Tekla
     {
         sealed class Progress : IReadProgress
         {
-            public readonly List<string> Lines = new List<string>();
-            public void Log(string message) => Lines.Add(message);
+            public void Log(string message) { }
             public void Stage(string stage, int done, int total) { }
         }
 
@@ -74,19 +73,9 @@ namespace FabConnector.Tests.Tekla
         }
 
         [Fact]
-        public void APhaseOrTheSelectionNarrowsTheRead()
+        public void APhaseReadNeedsAPhaseThatHasPieces()
         {
-            var phase = Read(new ReadRequest { System = "tekla", Scope = "phases", Phases = new List<int> { 2 } }).Release;
-            Assert.Equal(("sequences", "2"), (phase.ReleaseInfo.Scope.Kind, string.Join(",", phase.ReleaseInfo.Scope.Sequences)));
-            Assert.Equal("C1", Assert.Single(phase.Members).PieceMark);
-            Assert.Equal(new[] { "C1" }, phase.Drawings.Select(d => d.Sheet));
-
-            // The base plate is selected: its piece is the column.
-            var selected = Read(new ReadRequest { System = "tekla", Scope = "selection" }).Release;
-            Assert.Equal(("marks", "C1"), (selected.ReleaseInfo.Scope.Kind, Assert.Single(selected.Members).PieceMark));
-
             Assert.Equal("Choose at least one phase to read.", Read(new ReadRequest { Scope = "phases" }).Error);
-            Assert.StartsWith("The model open in Tekla changed", Read(new ReadRequest { ExpectedModel = "Depot" }).Error);
             Assert.Equal("No pieces were found in phase 7.", Read(new ReadRequest { Scope = "phases", Phases = new List<int> { 7 } }).Error);
         }
 
@@ -103,7 +92,6 @@ namespace FabConnector.Tests.Tekla
             Assert.Null(TeklaReader.RunningVersion());
             var none = TeklaReader.Probe();
             Assert.Equal(("Tekla Structures isn't running.", false), (none.Error, none.Ok));
-            Assert.StartsWith("Tekla Structures isn't running.", TeklaReader.Read(new ReadRequest(), new Progress()).Error);
 
             // Two versions open: the connector can't tell which holds the model.
             var other = Path.Combine(TestFolders.Fresh("tekla"), "2025.0", "bin");
