@@ -39,8 +39,7 @@ namespace FabConnector.App
 
         private void Save_Click(object sender, RoutedEventArgs e)
         {
-            PropertyMap.Save(((List<Row>)Rows.ItemsSource).Where(r => r.Chosen != null && r.Chosen != None)
-                .ToDictionary(r => r.Field, r => r.Chosen));
+            PropertyMap.Save(((List<Row>)Rows.ItemsSource).Where(r => r.Chosen != None).ToDictionary(r => r.Field, r => r.Chosen));
             DialogResult = true;
         }
     }
