@@ -447,11 +447,13 @@ namespace FabConnector.Sds2
                 if (seenNumbers != null && !seenNumbers.Add(memberBrief.Number))
                 {
                     duplicate = true;
+                    TryDispose(memberBrief);
                     return false;
                 }
                 // Filter on Sequence.Name BEFORE the remaining property reads.
                 if (sequenceFilter != null && !sequenceFilter.Contains(memberBrief.Sequence?.Name ?? ""))
                 {
+                    TryDispose(memberBrief);
                     return false;
                 }
                 memberRecord = new MemberRecord { Number = memberBrief.Number, Piecemark = memberBrief.Piecemark ?? "" };
@@ -487,6 +489,7 @@ namespace FabConnector.Sds2
                 memberRecord = null;
                 Logger.Warn(string.Format("Member at handle index {0} skipped — {1} reading brief properties: {2}",
                     index, ex.GetType().Name, ex.Message));
+                TryDispose(memberBrief);
                 return false;
             }
             try

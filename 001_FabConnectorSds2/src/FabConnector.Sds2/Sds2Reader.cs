@@ -136,6 +136,10 @@ namespace FabConnector.Sds2
                     Sds2Extractor.TryDispose(job);
                 }
             }
+            else
+            {
+                Sds2Extractor.TryDispose(job);
+            }
 
             probe.Ok = true;
             Logger.Info(string.Format("Probe: {0}, job {1} ({2}), {3} sequences, open: {4}",

@@ -38,7 +38,7 @@ internal static class SwRelease
                 SystemVersion = ctx.SystemVersion,
                 Connector = AppInfo.ConnectorId,
                 JobName = Short(ctx.JobName),
-                ExportedAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                ExportedAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture),
                 CopyIds = "derived",
             },
         };

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using FabConnector.SolidWorks;
 using Xunit;
@@ -25,7 +27,14 @@ namespace FabConnector.Tests.SolidWorks
         {
             var model = new ModelRead { Members = { Piece("P1", "/m/Post.SLDPRT", 1100), Piece("P1", "/m/Post.SLDPRT", 1100), Piece("P1", "/m/Tall post.SLDPRT", 1500), Piece("P1-2", "/m/Other.SLDPRT", 900), Piece(" ", "/m/Loose.SLDPRT", 10) } };
 
-            var release = SwRelease.Build(model, new SwRelease.Context { JobName = "Guard", OrderQuantity = 3 }, new Dictionary<string, string>(), new NoProgress());
+            // On a machine with a Buddhist calendar, the export time is still the UTC time of the contract.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            ReleaseContract.Release release;
+            try { release = SwRelease.Build(model, new SwRelease.Context { JobName = "Guard", OrderQuantity = 3 }, new Dictionary<string, string>(), new NoProgress()); }
+            finally { CultureInfo.CurrentCulture = culture; }
+
+            Assert.StartsWith(DateTime.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "T", release.Source.ExportedAt);
 
             Assert.Equal(new[] { ("P1", 6), ("P1-2", 3), ("P1-3", 3) }, release.Members.Select(m => (m.PieceMark, m.Occurrences.Count)));
             Assert.Equal(1500, release.Members[2].Length);

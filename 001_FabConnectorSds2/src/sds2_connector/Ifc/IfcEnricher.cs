@@ -313,7 +313,7 @@ namespace FabConnector.Sds2
                         $"{elementsByName.Sum(kv => kv.Value.Count)} element(s), {skipped} skipped for missing " +
                         $"values, {lengthConflicts} length(s) and {weightConflicts} weight(s) omitted as contradictory.");
 
-            int endSec = text.LastIndexOf("\nENDSEC;");
+            int endSec = text.LastIndexOf("\nENDSEC;", StringComparison.Ordinal);
             if (endSec < 0) return ifcBytes;
             text = text.Insert(endSec, "\n" + sb.ToString().TrimEnd('\r', '\n'));
             return Encoding.UTF8.GetBytes(text);
@@ -363,9 +363,11 @@ namespace FabConnector.Sds2
             using (var sha = SHA256.Create())
                 hash = sha.ComputeHash(Encoding.UTF8.GetBytes(seed));
             var chars = new char[22];
-            for (int i = 0; i < 22; i++)
+            // 128 bits: the first character holds only the top 2, the other 21 hold 6 each.
+            chars[0] = B64[hash[0] >> 6];
+            for (int i = 1; i < 22; i++)
             {
-                int bit = i * 6;
+                int bit = i * 6 - 4;
                 int index = bit / 8;
                 int offset = bit % 8;
                 int value;

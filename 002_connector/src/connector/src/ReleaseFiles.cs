@@ -70,6 +70,8 @@ public static class ReleaseFiles
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
+                    // The name is free again for a file that can be read.
+                    taken.Remove(folder + "/" + name);
                     skipped.Add(p.Name + ": " + ex.Message);
                     Logger.Warn("File left out of the release: " + src + ": " + ex.Message);
                 }

@@ -103,8 +103,8 @@ public static class SendHistory
             // Written in whole and swapped in, so a write that is cut off leaves the last good copy.
             var path = FileFor(baseUrl, identity);
             File.WriteAllBytes(path + ".tmp", sealed_);
-            if (File.Exists(path)) File.Delete(path);
-            File.Move(path + ".tmp", path);
+            if (File.Exists(path)) File.Replace(path + ".tmp", path, null);
+            else File.Move(path + ".tmp", path);
         }
         catch (Exception ex)
         {

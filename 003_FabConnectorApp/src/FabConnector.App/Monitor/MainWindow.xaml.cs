@@ -577,9 +577,9 @@ namespace FabConnector.App
         private async void Send_Click(object sender, RoutedEventArgs e)
         {
             if (!(RecipientBox.SelectedItem is RecipientInfo to) || _read?.Release == null) return;
-            // A read now would drop the read being sent.
+            // A read now would drop the read being sent; a sign-out, the session its history is saved to.
             _sending = true;
-            SendButton.IsEnabled = ReadButton.IsEnabled = false;
+            SendButton.IsEnabled = ReadButton.IsEnabled = SignOutButton.IsEnabled = false;
             var job = _read.Release.Source.JobName;
             try
             {
@@ -649,6 +649,7 @@ namespace FabConnector.App
             {
                 _sending = false;
                 ReadButton.IsEnabled = _probe?.Ok == true && _reading == null;
+                SignOutButton.IsEnabled = _session != null;
                 UpdateSend();
             }
         }

@@ -21,7 +21,7 @@ namespace FabConnector.App
 // dies, the monitor gets an error and carries on - the next poll starts a fresh reader.
     internal static class ReaderHost
     {
-        private static string Exe { get { return Process.GetCurrentProcess().MainModule.FileName; } }
+        private static string Exe { get { using (var current = Process.GetCurrentProcess()) return current.MainModule.FileName; } }
 
         // Under Mono the process is the runtime, not FabConnector.exe: the reader is started as the
         // runtime running this exe.

@@ -306,6 +306,7 @@ internal sealed class TeklaSession
             Stage("Assemblies", ++done, total);
             if (all.Current is not TM.Assembly asm) continue;
             if (cap > 0 && _copies.Count >= cap) { _capped = true; break; }
+            var seenBefore = _seen;
 
             try
             {
@@ -350,7 +351,8 @@ internal sealed class TeklaSession
             }
             catch (Exception e)
             {
-                _seen++;
+                // Counted once, whether or not it was counted before the throw.
+                _seen = seenBefore + 1;
                 _membersSkipped++;
                 Logger.Warn($"Assembly {SafeId(asm)} skipped: {e.Message}");
             }

@@ -123,7 +123,7 @@ namespace FabConnector.Tekla
                     Grade       = main?.Grade,
                     Finish      = main?.Finish ?? finishes.FirstOrDefault(),
                     MixedFinish = finishes.Count > 1,
-                    Length      = ReleaseContract.Measure(mainCopy?.Length, 1e6),
+                    Length      = mainCopy != null ? ReleaseContract.Measure(mainCopy.Length, 1e6) : main?.PartLength,
                     UnitWeight  = ReleaseContract.Measure(pick.Copy.Weight, 1e7),
                     Revision    = Cut(ReleaseContract.Blank(pick.Copy.Revision) ?? assembly?.Revision ?? "") ?? "",
                     Occurrences = entry.Value.Select(c => new ReleaseContract.Occurrence {
