@@ -1,6 +1,6 @@
 // STAND-IN for TorteVo, the web service FabConnector sends to. Not TorteVo: a small working
 // server for running and testing the connector where the real one can't be reached. It serves
-// every endpoint TorteVoClient (002_connector/src/FabConnector.Core/Api.cs) calls, with the
+// every endpoint TorteVoClient (src/FabConnector.Core/Api.cs) calls, with the
 // shapes of Models.cs. Sign-in is a plain stand-in: opening the verification link approves the
 // device code as the data file's person, and a guest's code is printed here where the mail
 // would go. Companies, the person, model sources and send codes come from the data file

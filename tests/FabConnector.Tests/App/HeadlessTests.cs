@@ -23,7 +23,7 @@ namespace FabConnector.Tests.App
         public HeadlessTests(TorteVoServer server)
         {
             _server = server;
-            foreach (var file in Directory.GetFiles(Repo.In("003_FabConnectorApp", "bin", Repo.Configuration, "net48")))
+            foreach (var file in Directory.GetFiles(Repo.In("src", "FabConnector.App", "bin", Repo.Configuration, "net48")))
                 File.Copy(file, Path.Combine(_exe, Path.GetFileName(file)));
             Settings("");
         }
