@@ -43,8 +43,8 @@ namespace FabConnector.App
 
             bool publish = args.Contains("--publish-release");
             string system = Arg(args, "--system") ?? "";
-            string out_ = Arg(args, "--out");
-            if (!Systems.All.Contains(system) || (!publish && string.IsNullOrWhiteSpace(out_)))
+            string outFile = Arg(args, "--out");
+            if (!Systems.All.Contains(system) || (!publish && string.IsNullOrWhiteSpace(outFile)))
             {
                 Console.Error.WriteLine(
                     "usage: --export-release --system sds2|tekla|solidworks --out <file.json> " +
@@ -115,12 +115,12 @@ namespace FabConnector.App
             ReleaseContract.Release release = ReleaseContract.Finish(result.Release, options);
             string json = ReleaseContract.ToJson(release, true);
 
-            if (out_ != null)
+            if (outFile != null)
             {
-                out_ = Path.GetFullPath(out_);
-                Directory.CreateDirectory(Path.GetDirectoryName(out_));
-                File.WriteAllText(out_, json);
-                Console.WriteLine("wrote " + out_);
+                outFile = Path.GetFullPath(outFile);
+                Directory.CreateDirectory(Path.GetDirectoryName(outFile));
+                File.WriteAllText(outFile, json);
+                Console.WriteLine("wrote " + outFile);
             }
 
             Console.WriteLine(

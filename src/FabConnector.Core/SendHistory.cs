@@ -99,10 +99,10 @@ public static class SendHistory
         {
             Directory.CreateDirectory(AppInfo.UserFolder);
             var kept = models.OrderByDescending(m => m.SentAtUtc).Take(Keep).ToList();
-            var sealed_ = ProtectedData.Protect(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(kept)), Entropy, DataProtectionScope.CurrentUser);
+            var protectedBytes = ProtectedData.Protect(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(kept)), Entropy, DataProtectionScope.CurrentUser);
             // Written in whole and swapped in, so a write that is cut off leaves the last good copy.
             var path = FileFor(baseUrl, identity);
-            File.WriteAllBytes(path + ".tmp", sealed_);
+            File.WriteAllBytes(path + ".tmp", protectedBytes);
             if (File.Exists(path)) File.Replace(path + ".tmp", path, null);
             else File.Move(path + ".tmp", path);
         }

@@ -19,7 +19,7 @@ namespace FabConnector.Sds2
     {
         private const string B64 = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz_$";
         private const double InchesToMetres = 0.0254;
-        private const double PoundsToKilos = 0.45359237;
+        private const double PoundsToKilos = ReleaseContract.KgPerLb;
         private const double QuantityLengthUnitInMetres = 0.001;
         private const double QuantityMassUnitInKilos = 1.0;
 
@@ -128,12 +128,12 @@ namespace FabConnector.Sds2
                 q.Merge(mat.PartLength ?? mat.OrderLength, mat.Weight);
             }
             // The same from the members, used for elements named after a member piecemark.
-            var lenBySpreadsheet = new Dictionary<string, ElementQuantity>(StringComparer.OrdinalIgnoreCase);
+            var lenByMemberPiecemark = new Dictionary<string, ElementQuantity>(StringComparer.OrdinalIgnoreCase);
             foreach (var m in members)
             {
                 if (string.IsNullOrEmpty(m.Piecemark)) continue;
-                if (!lenBySpreadsheet.TryGetValue(m.Piecemark, out var q))
-                    lenBySpreadsheet[m.Piecemark] = q = new ElementQuantity();
+                if (!lenByMemberPiecemark.TryGetValue(m.Piecemark, out var q))
+                    lenByMemberPiecemark[m.Piecemark] = q = new ElementQuantity();
                 q.Merge(m.Length, m.TotalWeight);
             }
 
@@ -155,7 +155,7 @@ namespace FabConnector.Sds2
                 if (byPiecemark.ContainsKey(objName))
                 {
                     resolved = objName;
-                    if (lenBySpreadsheet.TryGetValue(objName, out var sq))
+                    if (lenByMemberPiecemark.TryGetValue(objName, out var sq))
                         RecordQuantity(quantityByName, elementsByName, objName, elemId, sq);
                 }
                 else if (pieceToNumber.TryGetValue(objName, out int num) && byMemberNumber.TryGetValue(num, out var bm))

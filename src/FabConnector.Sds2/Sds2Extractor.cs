@@ -629,20 +629,20 @@ namespace FabConnector.Sds2
                         .ToList();
                     memberRecord.HasMixedFinish = memberFinishes.Count > 1;
                     // The main material supplies the finish, and shape/grade where the brief left them empty.
-                    MaterialRecord mainIsR = memberMaterials.FirstOrDefault(m => m.IsMain);
-                    if (mainIsR != null)
+                    MaterialRecord mainMaterial = memberMaterials.FirstOrDefault(m => m.IsMain);
+                    if (mainMaterial != null)
                     {
-                        if (!string.IsNullOrWhiteSpace(mainIsR.Finish))
+                        if (!string.IsNullOrWhiteSpace(mainMaterial.Finish))
                         {
-                            memberRecord.Finish = mainIsR.Finish;
+                            memberRecord.Finish = mainMaterial.Finish;
                         }
-                        if (memberRecord.Shape.Length == 0 && !string.IsNullOrWhiteSpace(mainIsR.Description))
+                        if (memberRecord.Shape.Length == 0 && !string.IsNullOrWhiteSpace(mainMaterial.Description))
                         {
-                            memberRecord.Shape = mainIsR.Description;
+                            memberRecord.Shape = mainMaterial.Description;
                         }
-                        if (memberRecord.Grade.Length == 0 && !string.IsNullOrWhiteSpace(mainIsR.Grade))
+                        if (memberRecord.Grade.Length == 0 && !string.IsNullOrWhiteSpace(mainMaterial.Grade))
                         {
-                            memberRecord.Grade = mainIsR.Grade;
+                            memberRecord.Grade = mainMaterial.Grade;
                         }
                     }
                 }
@@ -848,25 +848,25 @@ namespace FabConnector.Sds2
 
             // Collect every drawing handle (table + handle) first, so the total is known.
             var candidateHandles = new List<(DrawingHandle handle, string tableStr)>();
-            TableWithDrawings[] tablesSrc =
+            TableWithDrawings[] tables =
             {
                 TableWithDrawings.Detail, TableWithDrawings.ErectionSheet, TableWithDrawings.DetailSheet,
                 TableWithDrawings.GatherSheet, TableWithDrawings.Submaterial, TableWithDrawings.ErectionView
             };
             var readTables = new HashSet<int>();
-            foreach (TableWithDrawings srcTable in tablesSrc)
+            foreach (TableWithDrawings table in tables)
             {
-                if (!readTables.Add((int)srcTable))
+                if (!readTables.Add((int)table))
                 {
                     // A table sharing an enum value with one already read would only yield
                     // the same drawings again.
-                    Logger.Info(string.Format("Drawing table {0} shares an enum value with an earlier table — not read twice.", srcTable));
+                    Logger.Info(string.Format("Drawing table {0} shares an enum value with an earlier table — not read twice.", table));
                     continue;
                 }
                 try
                 {
-                    DrawingHandleList handleList = job.GetDrawingHandles(srcTable);
-                    string tableStr = srcTable.ToString();
+                    DrawingHandleList handleList = job.GetDrawingHandles(table);
+                    string tableStr = table.ToString();
                     for (int i = 0; i < handleList.Count; i++)
                     {
                         candidateHandles.Add((handleList[i], tableStr));
@@ -876,12 +876,12 @@ namespace FabConnector.Sds2
                 }
                 catch (Exception ex)
                 {
-                    Logger.Warn(string.Format("Drawing table {0} skipped: {1}", srcTable, ex.Message));
+                    Logger.Warn(string.Format("Drawing table {0} skipped: {1}", table, ex.Message));
                 }
             }
-            int driverTotal = candidateHandles.Count;
-            progress.DrawingsStarted(driverTotal);
-            progress.Log(string.Format("Reading {0} drawings...", driverTotal));
+            int drawingTotal = candidateHandles.Count;
+            progress.DrawingsStarted(drawingTotal);
+            progress.Log(string.Format("Reading {0} drawings...", drawingTotal));
 
             int drawingIndex = 0;
             foreach ((DrawingHandle dhandle, string tableStr) in candidateHandles)
@@ -892,7 +892,7 @@ namespace FabConnector.Sds2
                     result.Drawings.Add(dr);
                 }
                 drawingIndex++;
-                progress.DrawingProcessed(drawingIndex, driverTotal);
+                progress.DrawingProcessed(drawingIndex, drawingTotal);
             }
 
             // HasDrawing: any captured drawing with a non-zero MemberNumber is bound to that member.

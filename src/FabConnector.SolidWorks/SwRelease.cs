@@ -131,10 +131,10 @@ internal static class SwRelease
     private static ReleaseContract.Member ToMember(MemberBuild mb, string jobName, int order)
     {
         var parts = mb.Parts.Values.ToList();
-        var main = parts.OrderByDescending(p => p.Item1.WeightKg ?? 0).ThenByDescending(p => p.Item1.LengthMm ?? 0)
-                        .Select(p => p.Item1).FirstOrDefault();
+        var main = parts.OrderByDescending(p => p.Item.WeightKg ?? 0).ThenByDescending(p => p.Item.LengthMm ?? 0)
+                        .Select(p => p.Item).FirstOrDefault();
         bool isAssembly = mb.Kind == "Assembly" || mb.Kind == "Weldment";
-        var finishes = parts.Select(p => p.Item1.Finish).Where(s => !string.IsNullOrWhiteSpace(s))
+        var finishes = parts.Select(p => p.Item.Finish).Where(s => !string.IsNullOrWhiteSpace(s))
                             .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
         string? Text(string field) => SwProperties.Get(mb.Props, SwProperties.Candidates[field]);
@@ -142,8 +142,8 @@ internal static class SwRelease
         string? description = isAssembly ? SwModel.FirstNonEmptyOrNull(Text("Description"), main?.Description) : main?.Description;
         string? finish = isAssembly ? SwModel.FirstNonEmptyOrNull(FinishOf(mb.Props), main?.Finish)
                                     : main?.Finish ?? finishes.FirstOrDefault();
-        double? weight = parts.All(p => p.Item1.WeightKg.HasValue)
-            ? parts.Sum(p => p.Item1.WeightKg.Value * p.Item2) : (double?)null;
+        double? weight = parts.All(p => p.Item.WeightKg.HasValue)
+            ? parts.Sum(p => p.Item.WeightKg.Value * p.Qty) : (double?)null;
         var member = new ReleaseContract.Member
         {
             PieceMark = Short(mb.Mark),
@@ -153,12 +153,12 @@ internal static class SwRelease
             Grade = Short(main?.Grade),
             Finish = Short(finish),
             MixedFinish = finishes.Count > 1,
-            Length = Measure(main?.LengthMm ?? parts.Max(p => p.Item1.LengthMm)),
-            UnitWeight = Measure(weight ?? mb.DocMassKg ?? (parts.Any(p => p.Item1.WeightKg.HasValue)
-                ? parts.Sum(p => p.Item1.WeightKg.GetValueOrDefault() * p.Item2) : (double?)null), 1e7),
+            Length = Measure(main?.LengthMm ?? parts.Max(p => p.Item.LengthMm)),
+            UnitWeight = Measure(weight ?? mb.DocMassKg ?? (parts.Any(p => p.Item.WeightKg.HasValue)
+                ? parts.Sum(p => p.Item.WeightKg.GetValueOrDefault() * p.Qty) : (double?)null), 1e7),
             Revision = Short(isAssembly ? SwModel.FirstNonEmptyOrNull(Text("Revision"), main?.Revision) : main?.Revision) ?? "",
         };
-        foreach (var (item, count) in parts.OrderBy(p => p.Item1.Mark, NaturalComparer.Instance))
+        foreach (var (item, count) in parts.OrderBy(p => p.Item.Mark, NaturalComparer.Instance))
         {
             member.Parts.Add(new ReleaseContract.Part
             {

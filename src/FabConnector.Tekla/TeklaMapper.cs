@@ -63,8 +63,8 @@ namespace FabConnector.Tekla
             if (piece.Length > 0)
             {
                 if (mark.Length == 0 || Same(mark, piece)) return piece;
-                string sent = Regex.Replace(mark, @"^[A-Za-z]{1,2}\.\s*", "");
-                if (Same(sent, piece) || Same(Alnum(mark), Alnum(piece)) || Same(Alnum(sent), Alnum(piece)))
+                string unprefixed = Regex.Replace(mark, @"^[A-Za-z]{1,2}\.\s*", "");
+                if (Same(unprefixed, piece) || Same(Alnum(mark), Alnum(piece)) || Same(Alnum(unprefixed), Alnum(piece)))
                     return piece;
             }
             return mark.Length > 0 ? mark : (fallback ?? "").Trim();
@@ -101,8 +101,8 @@ namespace FabConnector.Tekla
             {
                 string pieceMark = spell[entry.Key];
                 var reads = entry.Value.Select(c => (Copy: c,
-                    Parts: Parts(c), Fas: MergeFasteners(c.Fasteners), Wel: MergeWelds(c.Welds))).ToList();
-                var sigs = reads.Select(p => Signature(p.Parts, p.Fas)).ToList();
+                    Parts: Parts(c), Fasteners: MergeFasteners(c.Fasteners), Welds: MergeWelds(c.Welds))).ToList();
+                var sigs = reads.Select(p => Signature(p.Parts, p.Fasteners)).ToList();
                 string signature = sigs.GroupBy(s => s).OrderByDescending(s => s.Count())
                     .ThenBy(s => sigs.IndexOf(s.Key)).First().Key;
                 if (sigs.Distinct().Count() > 1) divergent.Add(pieceMark);
@@ -131,7 +131,7 @@ namespace FabConnector.Tekla
                         PartGuids = c.Parts.Where(p => p.Guid.Length > 0)
                             .Select(p => new ReleaseContract.PartGuid { PartMark = p.Mark, Guid = p.Guid }).ToList()
                     }).ToList(),
-                    Parts = pick.Parts, Fasteners = pick.Fas, Welds = pick.Wel,
+                    Parts = pick.Parts, Fasteners = pick.Fasteners, Welds = pick.Welds,
                     DrawingSheets = (dwgs ?? new List<ReleaseContract.Drawing>())
                         .Where(d => d.Type == "assembly").Select(d => d.Sheet).ToList()
                 });

@@ -182,7 +182,7 @@ internal sealed class TeklaSession
 
         CheckNumbering();
 
-        var herself = members.Sum(m => m.Occurrences.Count);
+        var copyCount = members.Sum(m => m.Occurrences.Count);
         var release = new ReleaseContract.Release
         {
             ReleaseInfo = new ReleaseContract.ReleaseHeader { Scope = scope },
@@ -212,11 +212,11 @@ internal sealed class TeklaSession
         {
             Complete = !loss && !_capped && problems.Count == 0,
             MembersSeen = _seen,
-            MembersCaptured = herself,
+            MembersCaptured = copyCount,
             MembersSkipped = _membersSkipped,
             MembersMissingDetails = _missingDetails,
             ItemsSkipped = _itemsSkipped,
-            Summary = $"{herself} copies of {members.Count} marks and {release.Drawings.Count} drawings read from {_modelName} " +
+            Summary = $"{copyCount} copies of {members.Count} marks and {release.Drawings.Count} drawings read from {_modelName} " +
                       $"in Tekla Structures {_version}" + (_membersSkipped > 0 ? $"; {_membersSkipped} pieces could not be read" : "") +
                       (_itemsSkipped > 0 ? $"; {_itemsSkipped} parts, bolts, welds or drawings could not be read" : "") + ".",
             Warnings = _warnings.Select(w => w.Length <= 2000 ? w : w.Substring(0, 2000)).Take(200).ToList(),
@@ -296,7 +296,7 @@ internal sealed class TeklaSession
         var total = all.GetSize();
         var done = 0;
         var seenGuids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var losingGuids = new List<string>();
+        var marksWithoutIds = new List<string>();
         var numberless = 0;
         var noParts = new List<string>();
         var cap = _request.MaxMembersForTest;
@@ -329,18 +329,18 @@ internal sealed class TeklaSession
                     Weight = Num(props, "WEIGHT"),
                     Revision = Revision(props),
                 };
-                var sheared = CollectParts(asm, copy, top: true, 0, new HashSet<int>());
+                var incomplete = CollectParts(asm, copy, top: true, 0, new HashSet<int>());
                 if (copy.Parts.Count == 0) { noParts.Add(mark); _membersSkipped++; continue; }
-                if (sheared) _missingDetails++;
+                if (incomplete) _missingDetails++;
 
                 // An empty global id would collapse every occurrence of the member into one.
                 var guid = AssemblyGuid(asm);
                 if (guid == null || !seenGuids.Add(guid))
                 {
                     guid = DerivedIds.For("tekla", _modelName, mark,
-                        (losingGuids.Count(m => m.Equals(mark, StringComparison.OrdinalIgnoreCase)) + 1)
+                        (marksWithoutIds.Count(m => m.Equals(mark, StringComparison.OrdinalIgnoreCase)) + 1)
                         .ToString(CultureInfo.InvariantCulture));
-                    losingGuids.Add(mark);
+                    marksWithoutIds.Add(mark);
                     seenGuids.Add(guid);
                 }
                 copy.Guid = guid;
@@ -364,9 +364,9 @@ internal sealed class TeklaSession
             _warnings.Add($"{numberless} pieces have no assembly mark and were left out. Number the model in Tekla, then read again.");
         if (noParts.Count > 0)
             _warnings.Add($"{noParts.Count} assemblies have no parts and were left out: {string.Join(", ", noParts.Distinct().Take(20))}");
-        if (losingGuids.Count > 0)
-            _warnings.Add($"Tekla gave {losingGuids.Count} copies no id of their own (or the same id twice); " +
-                          $"they were given stable stand-in ids: " + string.Join(", ", losingGuids.Distinct(StringComparer.OrdinalIgnoreCase).Take(20)));
+        if (marksWithoutIds.Count > 0)
+            _warnings.Add($"Tekla gave {marksWithoutIds.Count} copies no id of their own (or the same id twice); " +
+                          $"they were given stable stand-in ids: " + string.Join(", ", marksWithoutIds.Distinct(StringComparer.OrdinalIgnoreCase).Take(20)));
         _progress.Log($"Pieces: {_copies.Count} copies read" +
                       (_membersSkipped > 0 ? $", {_membersSkipped} left out" : "") + ".");
     }
@@ -375,7 +375,7 @@ internal sealed class TeklaSession
     private bool CollectParts(TM.Assembly asm, AsmCopy copy, bool top, int depth, HashSet<int> seen)
     {
         if (depth > 32) return true;   // a cycle in a corrupt model must not hang the read
-        var sheared = false;
+        var incomplete = false;
         void Add(TM.ModelObject? o, bool isMain)
         {
             if (o is not TM.Part part) return;
@@ -388,7 +388,7 @@ internal sealed class TeklaSession
             }
             catch (Exception e)
             {
-                sheared = true; _itemsSkipped++;
+                incomplete = true; _itemsSkipped++;
                 Logger.Warn($"Part {SafeId(part)} of {copy.Mark} skipped: {e.Message}");
             }
         }
@@ -396,8 +396,8 @@ internal sealed class TeklaSession
         Add(asm.GetMainPart(), top);
         foreach (var s in (IEnumerable?)asm.GetSecondaries() ?? Array.Empty<object>()) Add(s as TM.ModelObject, false);
         foreach (var sub in (IEnumerable?)asm.GetSubAssemblies() ?? Array.Empty<object>())
-            if (sub is TM.Assembly child) sheared |= CollectParts(child, copy, false, depth + 1, seen);
-        return sheared;
+            if (sub is TM.Assembly child) incomplete |= CollectParts(child, copy, false, depth + 1, seen);
+        return incomplete;
     }
 
     private PartRead ReadPart(TM.Part p, bool isMain)
@@ -473,7 +473,7 @@ internal sealed class TeklaSession
     private static ReleaseContract.Fastener? ReadFastener(TM.BoltGroup b)
     {
         var props = Report(b, BoltProps);
-        var count = props[FabConnector.Tekla.TeklaSession.BoltProps.Integers[0]] is int it ? it : 0;
+        var count = props[BoltProps.Integers[0]] is int it ? it : 0;
         if (count <= 0)
             count = b switch
             {
@@ -585,8 +585,8 @@ internal sealed class TeklaSession
 
     private static string Words(string enumName)
     {
-        var base_ = enumName.Replace("WELD_TYPE_", "").Replace('_', ' ').ToLowerInvariant();
-        return base_.Length == 0 ? enumName : char.ToUpperInvariant(base_[0]) + base_.Substring(1);
+        var words = enumName.Replace("WELD_TYPE_", "").Replace('_', ' ').ToLowerInvariant();
+        return words.Length == 0 ? enumName : char.ToUpperInvariant(words[0]) + words.Substring(1);
     }
 
     private string? MarkOfAssembly(int id)
