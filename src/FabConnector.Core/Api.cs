@@ -223,23 +223,23 @@ namespace FabConnector
             var json = rawJson ?? (body is not null ? JsonConvert.SerializeObject(body) : null);
             if (json is not null && gzip)
             {
-                using (var zipped = new System.IO.MemoryStream())
+                using (var zipped = new MemoryStream())
                 {
-                    using (var gz = new System.IO.Compression.GZipStream(zipped,
-                        System.IO.Compression.CompressionLevel.Fastest, leaveOpen: true))
+                    using (var gz = new GZipStream(zipped,
+                        CompressionLevel.Fastest, leaveOpen: true))
                     {
-                        var bytes = System.Text.Encoding.UTF8.GetBytes(json);
+                        var bytes = Encoding.UTF8.GetBytes(json);
                         gz.Write(bytes, 0, bytes.Length);
                     }
-                    req.Content = new System.Net.Http.ByteArrayContent(zipped.ToArray());
-                    req.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(
+                    req.Content = new ByteArrayContent(zipped.ToArray());
+                    req.Content.Headers.ContentType = new MediaTypeHeaderValue(
                         "application/json") { CharSet = "utf-8" };
                     req.Content.Headers.ContentEncoding.Add("gzip");
                 }
             }
             else if (json is not null)
             {
-                req.Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
+                req.Content = new StringContent(json, Encoding.UTF8, "application/json");
             }
 
             HttpResponseMessage resp;

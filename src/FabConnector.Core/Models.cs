@@ -13,14 +13,12 @@ namespace FabConnector
         [JsonProperty("verification_uri_complete")] public string VerificationUriComplete { get; set; } = "";
         [JsonProperty("interval")] public int Interval { get; set; } = 5;
         [JsonProperty("expires_in")] public int ExpiresIn { get; set; }
-        public DeviceCode() { }
     }
 
     public sealed class TokenResult
     {
         [JsonProperty("access_token")] public string AccessToken { get; set; } = "";
         [JsonProperty("expires_in")] public int ExpiresIn { get; set; }
-        public TokenResult() { }
     }
 
     // Signing in without a TorteVo account: just a name, email, and company. This
@@ -29,7 +27,6 @@ namespace FabConnector
     {
         [JsonProperty("challenge_id")] public string ChallengeId { get; set; } = "";
         [JsonProperty("expires_in")] public int ExpiresIn { get; set; }
-        public GuestChallenge() { }
     }
 
     public sealed class GuestInfo
@@ -38,7 +35,6 @@ namespace FabConnector
         [JsonProperty("name")] public string Name { get; set; } = "";
         // No company_id: only the typed name comes back.
         [JsonProperty("company_name")] public string CompanyName { get; set; } = "";
-        public GuestInfo() { }
     }
 
     public sealed class GuestToken
@@ -46,7 +42,6 @@ namespace FabConnector
         [JsonProperty("access_token")] public string AccessToken { get; set; } = "";
         [JsonProperty("expires_in")] public int ExpiresIn { get; set; }
         [JsonProperty("guest")] public GuestInfo Guest { get; set; } = new GuestInfo();
-        public GuestToken() { }
     }
 
     public sealed class ConnectorMe
@@ -56,7 +51,6 @@ namespace FabConnector
         [JsonProperty("targets")] public List<PublishTarget> Targets { get; set; } = new List<PublishTarget>();
         // The companies whose inbox a model can be sent to.
         [JsonProperty("recipients")] public List<RecipientInfo> Recipients { get; set; } = new List<RecipientInfo>();
-        public ConnectorMe() { }
     }
 
     public sealed class RecipientInfo
@@ -77,8 +71,6 @@ namespace FabConnector
         // TorteVo's answer.
         [JsonIgnore] public bool IsEnterCode { get; set; }
         public static RecipientInfo EnterCode() => new RecipientInfo { IsEnterCode = true };
-
-        public RecipientInfo() { }
 
         public string Display => IsEnterCode
             ? "Enter a company code…"
@@ -111,7 +103,6 @@ namespace FabConnector
         [JsonProperty("company_id")] public string CompanyId { get; set; } = "";
         [JsonProperty("company_name")] public string CompanyName { get; set; } = "";
         [JsonProperty("code")] public string Code { get; set; } = "";
-        public SendCodeCompany() { }
     }
 
     // One file, one place to send it: the URL, the method, and the headers to send with
@@ -122,7 +113,6 @@ namespace FabConnector
         [JsonProperty("url")] public string Url { get; set; } = "";
         [JsonProperty("method")] public string Method { get; set; } = "PUT";
         [JsonProperty("headers")] public Dictionary<string, string> Headers { get;  set; } = new Dictionary<string, string>();
-        public UploadLinkInfo() { }
     }
 
     public sealed class BundleResult
@@ -133,7 +123,6 @@ namespace FabConnector
         [JsonProperty("problems")] public List<string> Problems { get; set; } = new List<string>();
         [JsonProperty("stored")] public int Stored { get; set; }
         [JsonProperty("total")] public int Total { get; set; }
-        public BundleResult() { }
     }
 
     public sealed class FileUploadStart
@@ -141,7 +130,6 @@ namespace FabConnector
         [JsonProperty("stored")] public bool Stored { get; set; }
         [JsonProperty("upload")] public UploadLinkInfo? Upload { get; set; }
         [JsonProperty("name")] public string Name { get; set; } = "";
-        public FileUploadStart() { }
     }
 
     public sealed class SubmissionFileInfo
@@ -150,7 +138,6 @@ namespace FabConnector
         [JsonProperty("kind")] public string Kind { get; set; } = "";
         [JsonProperty("size_bytes")] public long SizeBytes { get; set; }
         [JsonProperty("status")] public string Status { get; set; } = "";
-        public SubmissionFileInfo() { }
     }
 
     // ───── Who is signed in, and where a release can go ─────
@@ -160,7 +147,6 @@ namespace FabConnector
         [JsonProperty("id")] public string Id { get; set; } = "";
         [JsonProperty("name")] public string Name { get; set; } = "";
         [JsonProperty("email")] public string Email { get; set; } = "";
-        public UserInfo() { }
 
         // How the person is named on screen, in the log and in the saved sign-in.
         public override string ToString() => string.IsNullOrWhiteSpace(Name) ? Email : $"{Name} ({Email})";
@@ -175,7 +161,6 @@ namespace FabConnector
         [JsonProperty("company_id")] public string CompanyId { get; set; } = "";
         [JsonProperty("company_name")] public string CompanyName { get; set; } = "";
         [JsonProperty("role")] public string Role { get; set; } = "";
-        public PublishTarget() { }
     }
 
     public sealed class ReleaseInfo
@@ -185,7 +170,6 @@ namespace FabConnector
         [JsonProperty("status")] public string Status { get; set; } = "";
         [JsonProperty("status_text")] public string StatusText { get; set; } = "";
         [JsonProperty("project_id")] public string ProjectId { get; set; } = "";
-        public ReleaseInfo() { }
     }
 
     // A release sent to a company's inbox, and where it has got to there.
@@ -204,6 +188,5 @@ namespace FabConnector
         [JsonProperty("final")] public bool IsFinal { get; set; }
         [JsonProperty("recipient_company_name")] public string? RecipientCompanyName { get; set; }
         [JsonProperty("files_total")] public int FilesTotal { get; set; }
-        public SubmissionInfo() { }
     }
 }

@@ -18,8 +18,6 @@ namespace FabConnector
         [JsonProperty("guest_email")] public string GuestEmail { get; set; }
         [JsonProperty("guest_company")] public string GuestCompany { get; set; }
 
-        public ConnectorSession() { }
-
         [JsonIgnore] public bool IsGuest => Kind == "guest";
 
         [JsonIgnore] public string Describe => IsGuest
@@ -43,7 +41,7 @@ namespace FabConnector
         [JsonProperty("identity")] public string Identity { get; set; } = "";
 
         private static readonly byte[] Entropy =
-            System.Text.Encoding.UTF8.GetBytes("TorteVo.FabConnector.session/1");
+            Encoding.UTF8.GetBytes("TorteVo.FabConnector.session/1");
 
         private static string Folder => AppInfo.UserFolder;
 

@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,7 +18,7 @@ namespace FabConnector.SolidWorks
         /// <summary>
         /// SolidWorks property names per bundle field, in the order tried.
         /// </summary>
-        public static readonly Dictionary<string, string[]> Candidates = new Dictionary<string, string[]>(System.StringComparer.OrdinalIgnoreCase)
+        public static readonly Dictionary<string, string[]> Candidates = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
         {
             ["PartNumber"] = new[] { "SW-Part Number", "PartNumber", "Part Number", "SP ID MARK", "Mark" },
             ["AssemblyMark"] = new[] { "AS ID MARK", "Assembly Mark", "AssemblyMark" },
@@ -42,7 +43,7 @@ namespace FabConnector.SolidWorks
         };
 
         /// <summary>Measured from the model when no document property carries the field.</summary>
-        private static readonly Dictionary<string, string> Fallbacks = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase)
+        private static readonly Dictionary<string, string> Fallbacks = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             ["PartNumber"] = "file name",
             ["AssemblyMark"] = "same as part mark",
@@ -55,7 +56,7 @@ namespace FabConnector.SolidWorks
         };
 
         /// <summary>Fields where the model's measured value comes before any document property.</summary>
-        private static readonly HashSet<string> MeasuredFirst = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase)
+        private static readonly HashSet<string> MeasuredFirst = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             // Measurements, where fresh measurement is authoritative.
             "Weight", "Quantity",
@@ -65,9 +66,9 @@ namespace FabConnector.SolidWorks
         public static string[] Names(PropertyMap map, string field)
         {
             Candidates.TryGetValue(field, out var found);
-            var builtIn = found ?? System.Array.Empty<string>();
+            var builtIn = found ?? Array.Empty<string>();
             var mapped = map[field];
-            return mapped.Length > 0 ? new[] { mapped }.Concat(builtIn.Where(d => !d.Equals(mapped, System.StringComparison.OrdinalIgnoreCase))).ToArray() : builtIn;
+            return mapped.Length > 0 ? new[] { mapped }.Concat(builtIn.Where(d => !d.Equals(mapped, StringComparison.OrdinalIgnoreCase))).ToArray() : builtIn;
         }
 
         /// <summary>First non-empty value among the candidate names, trimmed.</summary>
@@ -91,14 +92,14 @@ namespace FabConnector.SolidWorks
                     var value = string.IsNullOrEmpty(resolved) ? raw : resolved;
                     if (!string.IsNullOrWhiteSpace(value)) into[name] = value.Trim();
                 }
-                catch (System.Exception ex) { Logger.Warn($"Property '{name}' unreadable: {ex.Message}"); }
+                catch (Exception ex) { Logger.Warn($"Property '{name}' unreadable: {ex.Message}"); }
             }
         }
 
         public static IEnumerable<string> NamesOf(ICustomPropertyManager mgr)
         {
             object raw = null;
-            try { raw = mgr?.GetNames(); } catch (System.Exception ex) { Logger.Warn("Property names unreadable: " + ex.Message); }
+            try { raw = mgr?.GetNames(); } catch (Exception ex) { Logger.Warn("Property names unreadable: " + ex.Message); }
             if (raw is string[] a) return a.Where(n => !string.IsNullOrWhiteSpace(n));
             if (raw is object[] b) return b.Select(x => x?.ToString() ?? "").Where(n => n.Length > 0);
             return Enumerable.Empty<string>();
@@ -107,14 +108,14 @@ namespace FabConnector.SolidWorks
         /// <summary>Every custom property visible on the document: the model's own first, then the given configuration's.</summary>
         public static Dictionary<string, string> OfDocument(IModelDoc2 doc, string config)
         {
-            var into = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
+            var into = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             try
             {
                 var ext = doc.Extension;
                 Merge(ext?.get_CustomPropertyManager(""), into);
                 if (!string.IsNullOrEmpty(config)) Merge(ext?.get_CustomPropertyManager(config), into);
             }
-            catch (System.Exception ex) { Logger.Warn($"Properties of {SafeTitle(doc)} unreadable: {ex.Message}"); }
+            catch (Exception ex) { Logger.Warn($"Properties of {SafeTitle(doc)} unreadable: {ex.Message}"); }
             return into;
         }
 
@@ -129,8 +130,8 @@ namespace FabConnector.SolidWorks
         /// </summary>
         public static List<string> Discover(IModelDoc2 doc, int maxDocuments = 300)
         {
-            var names = new SortedSet<string>(System.StringComparer.OrdinalIgnoreCase);
-            var seen = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+            var names = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             AddDocument(doc, ActiveConfigName(doc), names);
 
             if (doc.GetType() != (int)swDocumentTypes_e.swDocASSEMBLY) return names.ToList();
@@ -153,7 +154,7 @@ namespace FabConnector.SolidWorks
                     catch { /* one dead reference must not hide the rest of the list */ }
                 }
             }
-            catch (System.Exception ex) { Logger.Warn("Property discovery through components stopped: " + ex.Message); }
+            catch (Exception ex) { Logger.Warn("Property discovery through components stopped: " + ex.Message); }
             return names.ToList();
         }
 
@@ -174,7 +175,7 @@ namespace FabConnector.SolidWorks
                     foreach (var feature in SwModel.CutListFeatures(doc))
                         foreach (var n in NamesOf(feature.CustomPropertyManager)) names.Add(n);
             }
-            catch (System.Exception ex) { Logger.Warn($"Property discovery skipped {SafeTitle(doc)}: {ex.Message}"); }
+            catch (Exception ex) { Logger.Warn($"Property discovery skipped {SafeTitle(doc)}: {ex.Message}"); }
         }
 
         /// <summary>
@@ -183,7 +184,7 @@ namespace FabConnector.SolidWorks
         /// </summary>
         public static Dictionary<string, string> AutomaticPicks(IEnumerable<string> discovered)
         {
-            var have = new HashSet<string>(discovered, System.StringComparer.OrdinalIgnoreCase);
+            var have = new HashSet<string>(discovered, StringComparer.OrdinalIgnoreCase);
             var picks = new Dictionary<string, string>();
             foreach (var field in PropertyFields.All)
             {
