@@ -41,10 +41,7 @@ public static class ReleaseFiles
         {
             foreach (var p in planned)
             {
-                var src = p.Path;
-                var name = p.Name;
-                var kind = p.Kind;
-                var folder = p.Folder;
+                var (src, name, kind, folder) = p;
                 ct.ThrowIfCancellationRequested();
                 // Counted once per source file as it is handled.
                 progress?.Invoke(++done, planned.Count);

@@ -1,8 +1,9 @@
 using System;
 
 namespace FabConnector.App
-{// What crosses the process boundary between the monitor and a reader.
-// Plain serialisable types - no references back into any model's API.
+{
+    // What crosses the process boundary between the monitor and a reader.
+    // Plain serialisable types - no references back into any model's API.
 
     public sealed class MemberRow
     {
